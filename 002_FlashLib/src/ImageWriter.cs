@@ -96,7 +96,10 @@ namespace FlashLib
                 return;
             }
             if (data.Length > 8192)
+            {
                 Console.WriteLine("Warning - Extra data at end of source ignored.");
+                Array.Resize(ref data, 8192);
+            }
 
             byte[] index = BitConverter.GetBytes(data.Length);
 

@@ -57,7 +57,9 @@ namespace FlashLib
             UdpClient uc = new UdpClient();
             uc.EnableBroadcast = true;
 
-            IPEndPoint epout = new IPEndPoint(IPAddress.Broadcast, XPORT_UDP_LISTENER_PORT);
+            // RFLASH_BROADCAST_ADDRESS, when set, replaces the broadcast address, e.g. with 127.0.0.1.
+            string broadcastAddress = Environment.GetEnvironmentVariable("RFLASH_BROADCAST_ADDRESS");
+            IPEndPoint epout = new IPEndPoint(string.IsNullOrEmpty(broadcastAddress) ? IPAddress.Broadcast : IPAddress.Parse(broadcastAddress), XPORT_UDP_LISTENER_PORT);
 
             // Send version request to broadcast EP.
             uc.Send(FW_INFO_CMD_BLOCK, FW_INFO_CMD_BLOCK.Length, epout);

@@ -266,7 +266,7 @@ namespace FlashLib.FlashCommands
             else if (Raw)
             {
                 using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
-                    service.WriteData(fs);
+                    service.WriteData(fs, false);
             }
             else
             {
@@ -506,7 +506,7 @@ namespace FlashLib.FlashCommands
             Console.WriteLine("  Capacity: {0} bytes.", flashInfo.FlashSize);
             // Enum.GetName returns null for an id that FlashId doesn't define, so the name falls
             // back to Unknown's while the raw number still prints beside it.
-            string flashName = Enum.GetName(typeof(FlashId), flashInfo.FlashId) ?? Enum.GetName(typeof(FlashId), FlashId.Unknown);
+            string flashName = Enum.GetName(typeof(FlashId), flashInfo.FlashId) ?? Enum.GetName(typeof(FlashId), FlashId.UNKNOWN);
             Console.WriteLine("  Type: '{0}' ({1}).", flashName, flashInfo.FlashId);
 
             
