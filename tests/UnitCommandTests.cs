@@ -105,8 +105,10 @@ namespace RFlash.Tests
         public void AddImagesUntilSevenAreStored()
         {
             System.IO.File.WriteAllBytes(File("new.bin"), new byte[] { 4, 3, 2, 1, 9 });
+            System.IO.File.WriteAllBytes(File("big.bin"), new byte[460000]);
             using (Cli.StartUnit())
             {
+                Assert.Contains("No space for an image of 460000 bytes.", Run("add " + File("big.bin") + T).Output);
                 Run("add " + File("new.bin") + T);
                 string info = Run("info" + T).Output;
                 Assert.Contains("Bootable Images: 2.", info);
@@ -134,13 +136,13 @@ namespace RFlash.Tests
         [Fact]
         public void PutAndGetJsonConfig()
         {
-            System.IO.File.WriteAllText(File("in.json"), "{\"name\": \"lounge\", \"ports\": [1, 2]}");
+            System.IO.File.WriteAllText(File("in.json"), "{\"name\": \"Küche ☕ 😀\", \"ports\": [1, 2]}");
             using (Cli.StartUnit())
             {
                 Assert.Contains("Writing successful.", Run("putconfig " + File("in.json") + T).Output);
                 Run("getconfig " + File("out.json") + T);
 
-                Assert.Equal("{\n  \"name\": \"lounge\",\n  \"ports\": [\n    1,\n    2\n  ]\n}",
+                Assert.Equal("{\n  \"name\": \"Küche ☕ 😀\",\n  \"ports\": [\n    1,\n    2\n  ]\n}",
                     System.IO.File.ReadAllText(File("out.json")).Replace("\r", ""));
             }
         }

@@ -1,6 +1,6 @@
 /*
  * Handles JSON settings as raw text: loading returns the file unchanged, and writing re-parses the
- * text and stores it indented as ASCII.
+ * text and stores it indented as UTF-8.
  */
 using System.IO;
 using System.Text;
@@ -14,8 +14,10 @@ namespace ConfigLib
         {
             var jot = JsonConvert.DeserializeObject(json);
             string serialized = JsonConvert.SerializeObject(jot, Formatting.Indented);
-            // ASCII gives one byte per character, so the string length equals the byte count.
-            stream.Write(Encoding.ASCII.GetBytes(serialized), 0, serialized.Length);
+            byte[] bytes = Encoding.UTF8.GetBytes(serialized);
+            stream.Write(bytes, 0, bytes.Length);
+            if (closeOutput)
+                stream.Close();
         }
 
         public string LoadFrom(string filename)

@@ -20,14 +20,15 @@ namespace FlashLib
             if (target != null)
             { // IP address option as target
                 msg = client.ConnectTo(target, timeoutMs);
-                // A null message means no connection was made; only the explicit-address path
-                // checks for it.
+                // A null message means no connection was made.
                 if (msg == null)
                     throw new InvalidOperationException(string.Format("Cannot connect to {0} - check hardware.", target.ToString()));
             }
             else
             {
                 msg = client.ConnectToFirst(timeoutMs);
+                if (msg == null)
+                    throw new InvalidOperationException("Cannot connect to the first irNetBox found - check hardware.");
             }
             Console.WriteLine("Connected: {0}", msg);
             

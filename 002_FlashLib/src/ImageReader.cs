@@ -107,7 +107,7 @@ namespace FlashLib
   
         private static void ReadDataFormatted(RRClient client, Stream stream)
         {
-            var sb = new StringBuilder();
+            var received = new MemoryStream();
             NResponse result;
             while (true)
             {
@@ -120,15 +120,15 @@ namespace FlashLib
                 }
 
                 if (data.Length == 0) break;
-                // Each chunk is decoded as UTF-8 on its own, and the text is written only after
-                // the empty reply, so a mid-way failure writes nothing.
-                sb.Append(Encoding.UTF8.GetString(data));
+                // The chunks are gathered as bytes and decoded as UTF-8 together, and the text is
+                // written only after the empty reply, so a mid-way failure writes nothing.
+                received.Write(data, 0, data.Length);
 
                 Console.Write(".");
             }
             // The writer is flushed but not disposed, so the caller's stream stays open.
             StreamWriter writer = new StreamWriter(stream);
-            writer.Write(sb.ToString());
+            writer.Write(Encoding.UTF8.GetString(received.ToArray()));
             writer.Flush();
 
             Console.WriteLine();

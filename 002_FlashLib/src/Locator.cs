@@ -83,16 +83,18 @@ namespace FlashLib
                         Data = o.Result,
                         IPEndpoint = new IPEndPoint(remoteEndpoint.Address, remoteEndpoint.Port)
                     };
-                    retData.Add(rd);
+                    lock (retData)
+                        retData.Add(rd);
                 });
 
                 // Collection ends at the first receive that does not finish within 1000 ms.
                 keepGoing = t.Wait(1000);
             }
-
+            uc.Close();
 
             /* Find the responses that actually identify ObvaRo4 ports. */
-            return retData.Select(o => dgToLocationInfo(o)).Where(w => w != null).ToArray();
+            lock (retData)
+                return retData.Select(o => dgToLocationInfo(o)).Where(w => w != null).ToArray();
         }
 
         private static LocationInfo dgToLocationInfo(ReturnedDatagram rdg)
@@ -144,7 +146,7 @@ namespace FlashLib
 
         private static ObvaRoType checkSetupRecord4(IPEndPoint iPEndpoint)
         {
-            UdpClient uc = new UdpClient();
+            using UdpClient uc = new UdpClient();
 
             // Connecting sets the default remote, so both Send and the receive below address only
             // this responder.
@@ -156,15 +158,16 @@ namespace FlashLib
             IAsyncResult ar = uc.BeginReceive(null, null);
             var t = Task<byte[]>.Factory.FromAsync(ar, a => uc.EndReceive(ar, ref endpoint));
 
-            t.ContinueWith((o) =>
+            var check = t.ContinueWith((o) =>
             {
                 if (o.Result.Length != 130)
                     throw new InvalidOperationException(string.Format("Unexpected data length: {0}", o.Result.Length));
             }, TaskContinuationOptions.NotOnFaulted);
 
-            t.Wait(1000);
+            // No reply within 1000 ms, a failed receive or a reply of the wrong length all end here.
+            Task.WaitAny(new Task[] { check }, 1000);
 
-            if (t.IsFaulted)
+            if (check.Status != TaskStatus.RanToCompletion)
             {
                 Console.WriteLine("Fault getting response checking setup record.");
                 return ObvaRoType.Unknown;

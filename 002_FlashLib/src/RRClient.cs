@@ -55,16 +55,22 @@ namespace FlashLib
             var t = Task.Factory.FromAsync(lclient.BeginConnect, lclient.EndConnect, address, XPORT_SERIAL_COMM_PORT, null);
             // The continuation runs only after a successful connect; it stores the new TcpClient
             // and returns the remote endpoint text. After a failed connect the continuation is
-            // cancelled, so reading Result throws.
+            // cancelled.
             Task<string> lt = t.ContinueWith((rt) =>
             {
+                client?.Close();
                 client = lclient;
                 return lclient.Client.RemoteEndPoint.ToString();
             },
             TaskContinuationOptions.NotOnFaulted);
 
-            /* Limit the wait time for the connection. */
-            lt.Wait(timeoutms);
+            /* Limit the wait time for the connection; a failed or late connect gives null. */
+            Task.WaitAny(new Task[] { lt }, timeoutms);
+            if (lt.Status != TaskStatus.RanToCompletion)
+            {
+                lclient.Close();
+                return null;
+            }
 
             return lt.Result;
         }
@@ -87,12 +93,13 @@ namespace FlashLib
             return Write(op, ran, 0, ran.Length, module, tgt);
         }
 
-        public NResponse Write(byte op, byte[] data, int offset, int count, bool module = false, byte tgt = 0)
+        public NResponse Write(byte op, byte[] data, int dataOffset, int count, bool module = false, byte tgt = 0)
         {
             NetworkStream ns = client.GetStream();
             // Replies are gathered into this 1596-byte buffer, and the status and payload are cut
             // from it once the reader finishes.
             byte[] res = new byte[1596];
+            int offset = 0;
 
             Task<int> readTask = Task<int>.Factory.StartNew(
                 () =>
@@ -105,11 +112,12 @@ namespace FlashLib
                     while (keepGoing)
                     {
                         // Each read appends at offset, and the continuation advances offset by the
-                        // bytes received. The loop stops when a read takes longer than 5000 ms or
-                        // when the expected length is reached.
+                        // bytes received. The loop stops when a read takes longer than 5000 ms,
+                        // when a read returns nothing because the connection closed or the buffer
+                        // is full, or when the expected length is reached.
                         var t = Task<int>.Factory.FromAsync(ns.BeginRead, ns.EndRead, res, offset, res.Length - offset, null);
                         var t2 = t.ContinueWith(o => offset += o.Result);
-                        keepGoing = t2.Wait(5000);
+                        keepGoing = t2.Wait(5000) && t.Result > 0;
 
                         if (keepGoing)
                         {
@@ -168,15 +176,15 @@ namespace FlashLib
             }
 
             if (data != null && count > 0)
-                ns.Write(data, 0, count);
+                ns.Write(data, dataOffset, count);
 
 
             readTask.Wait();
             // Task is complete - now check data read.
             int dataRead = readTask.Result;
-            // A reply of three bytes or fewer cannot hold a status, so it gets the status -100 and
-            // no Data.
-            if (dataRead <= 3)
+            // A reply too short to hold a status, three bytes or fewer, or five in module mode,
+            // gets the status -100 and no Data.
+            if (dataRead <= (module ? 5 : 3))
             {
                 Console.WriteLine("Unexpected response");
                 return new NResponse() { Status = -100 };

@@ -39,7 +39,7 @@ namespace FlashLib
         
         public void ResetIrNb(bool bootFactoryImage)
         {
-            var client = connect();
+            using var client = connect();
 
             // The factory path sets p1 = 4 to 4 before the p1 = 1 pulse, waits 100 ms, then sets
             // it back to 0. The normal path sets p1 = 4 to 0 before the pulse.

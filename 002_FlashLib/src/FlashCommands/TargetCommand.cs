@@ -158,8 +158,11 @@ namespace FlashLib.FlashCommands
                     using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                     {
                         bool ok = CheckSpace((int)fs.Length, info);
-                        // Passes -1 rather than a slot number, unlike the write command.
-                        service.WriteImage(-1, fs, Module);
+                        if (!ok)
+                            Console.WriteLine("No space for an image of {0} bytes.", fs.Length);
+                        else
+                            // Passes -1 rather than a slot number, unlike the write command.
+                            service.WriteImage(-1, fs, Module);
                     }
                 }
             }
@@ -167,14 +170,17 @@ namespace FlashLib.FlashCommands
 
         /// <summary>
         /// Reports whether requiredSpace bytes fit after the last image or in a gap between images,
-        /// with every image end rounded up to a 65536-byte boundary. It needs FlashInfoData and a
-        /// non-empty Details holding at least ImageCount entries. ImageCount must be at least 1,
-        /// since the last image is read at ImageCount - 1.
+        /// with every image end rounded up to a 65536-byte boundary. It needs FlashInfoData, and a
+        /// non-empty Details holding at least ImageCount entries unless there are no images, when
+        /// the space is measured from the start of flash.
         /// </summary>
         private bool CheckSpace(int requiredSpace, FlashInfo info)
         {
             if (info.FlashInfoData == null)
                 return false;
+
+            if (info.ImageCount == 0)
+                return 458752 > requiredSpace;
 
             if (info.Details == null || info.Details.Length < 1)
             {
@@ -287,11 +293,10 @@ namespace FlashLib.FlashCommands
                 }
                 else
                 {
-                    // The JSON text goes out ASCII-encoded with formatted true; under
-                    // Encoding.ASCII any non-ASCII character becomes '?'.
+                    // The JSON text goes out UTF-8-encoded with formatted true.
                     ConfigLib.JsonConfigFiler jsonWriter = new ConfigLib.JsonConfigFiler();
                     string jsonstr = jsonWriter.LoadFrom(filename);
-                    using (MemoryStream ms = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(jsonstr)))
+                    using (MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(jsonstr)))
                     {
                         ms.Position = 0;
                         service.WriteData(ms, true);
@@ -304,7 +309,7 @@ namespace FlashLib.FlashCommands
     /// <summary>
     /// Downloads configuration and saves it to the file. Raw stores the unformatted bytes directly,
     /// and Xml reads unformatted bytes and converts them to XML. Otherwise the formatted data is
-    /// decoded as ASCII text and written through JsonConfigFiler. FileMode.Create replaces any
+    /// decoded as UTF-8 text and written through JsonConfigFiler. FileMode.Create replaces any
     /// existing file.
     /// </summary>
     [Commands.Command("getconfig", "Get configuration data and write to file.", MinArgs = 1, MaxArgs = 1, AltName = "g", UsageSummary = "<filename>", UsageDescription = "Read data partition sector")]
@@ -371,7 +376,7 @@ namespace FlashLib.FlashCommands
                             service.ReadData(ms);
                             using (FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
                             {
-                                string json = System.Text.Encoding.ASCII.GetString(ms.ToArray());
+                                string json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
                                 jsonWriter.Write(json, fs);
                             }
                         }
