@@ -70,15 +70,20 @@ namespace RFlash.Tests
             while (true)
             {
                 UdpReceiveResult request = await udp.ReceiveAsync();
-                var reply = new byte[request.Buffer[3] == 0xF6 ? 30 : setupLength];
-                if (reply.Length == 30)
+                byte[] reply;
+                if (request.Buffer[3] == 0xF6)
                 {
+                    reply = new byte[30];
                     reply[3] = 0xF7;
                     reply[8] = (byte)'X';
                     reply[9] = (byte)'5';
                 }
-                else if (reply.Length > 0)
-                    reply[3] = 0xD4;
+                else
+                {
+                    reply = new byte[setupLength];
+                    if (setupLength > 3)
+                        reply[3] = 0xD4;
+                }
                 if (reply.Length == 130)
                 {
                     reply[36] = 8;
