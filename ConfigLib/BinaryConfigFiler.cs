@@ -104,9 +104,9 @@ namespace ConfigLib
         {
             var low = (byte)((powerMap >> 8) & 0xff);
             var med = (byte)((powerMap >> 16) & 0xff);
-            var hig = (byte)((powerMap >> 24) & 0xff);
+            var high = (byte)((powerMap >> 24) & 0xff);
 
-            return new DacMapping{Low = low, Medium = med, High = hig};
+            return new DacMapping{Low = low, Medium = med, High = high};
         }
 
         private IEnumerable<ConfigMapEntry> readMap(BinaryReader reader)

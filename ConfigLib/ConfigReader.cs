@@ -113,8 +113,8 @@ namespace ConfigLib
             // The levels are requested as bytes, so each one must fit 0-255.
             var low = map.AttributeValue<byte>("low");
             var med = map.AttributeValue<byte>("medium");
-            var hig = map.AttributeValue<byte>("high");
-            return new DacMapping { Low = low, Medium = med, High = hig };
+            var high = map.AttributeValue<byte>("high");
+            return new DacMapping { Low = low, Medium = med, High = high };
         }
     }
 }

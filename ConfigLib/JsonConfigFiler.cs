@@ -12,8 +12,8 @@ namespace ConfigLib
     {
         public void Write(string json, Stream stream, bool closeOutput = false)
         {
-            var jot = JsonConvert.DeserializeObject(json);
-            string serialized = JsonConvert.SerializeObject(jot, Formatting.Indented);
+            var parsed = JsonConvert.DeserializeObject(json);
+            string serialized = JsonConvert.SerializeObject(parsed, Formatting.Indented);
             byte[] bytes = Encoding.UTF8.GetBytes(serialized);
             stream.Write(bytes, 0, bytes.Length);
             if (closeOutput)

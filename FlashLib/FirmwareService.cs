@@ -54,30 +54,30 @@ namespace FlashLib
             ImageReader.ReadData(client, stream, formatted);
         }
 
-        public void WriteData(Stream stream, bool fomatted = true)
+        public void WriteData(Stream stream, bool formatted = true)
         {
-            ImageWriter.WriteData(client, stream, fomatted);
+            ImageWriter.WriteData(client, stream, formatted);
         }
 
         /// <summary>
         /// Sends a random number with ECHO up to five times. It returns on the first reply of
         /// status 9 that carries that number plus one (41 comes back as 42), or on status 99, which
-        /// is accepted without checking data. The bound 2147483646 keeps count + 1 from
+        /// is accepted without checking data. The bound 2147483646 keeps echoValue + 1 from
         /// overflowing. After five unmatched replies it returns without error, and notes print only
         /// when a retry was needed.
         /// </summary>
         private void VerifyConnection()
         {
-            int count = new Random().Next(2147483646);
-            byte[] ct = BitConverter.GetBytes(count);
+            int echoValue = new Random().Next(2147483646);
+            byte[] echoBytes = BitConverter.GetBytes(echoValue);
             int tryCount = 0;
             while (tryCount++ < 5)
             {
-                NResponse resp = client.Write((byte)TargetCommand.TargetCommandEnum.ECHO, ct);
+                NResponse resp = client.Write((byte)TargetCommand.TargetCommandEnum.ECHO, echoBytes);
                 if (resp.Status == 9)
                 {
-                    int count2 = BitConverter.ToInt32(resp.Data, 0);
-                    if (count2 == (count + 1))
+                    int echoed = BitConverter.ToInt32(resp.Data, 0);
+                    if (echoed == (echoValue + 1))
                     {
                         if (tryCount > 1)
                             Console.WriteLine("Firmware echo verified.");

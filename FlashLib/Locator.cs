@@ -129,8 +129,8 @@ namespace FlashLib
 
             // Each candidate needs a second round trip, and it is kept only when that reply names
             // a known model.
-            ObvaRoType type2 = checkSetupRecord4(rdg.IPEndpoint);
-            if (type2 == ObvaRoType.Unknown)
+            ObvaRoType deviceType = checkSetupRecord4(rdg.IPEndpoint);
+            if (deviceType == ObvaRoType.Unknown)
                 return null;
 
             var returner = new LocationInfo()
@@ -138,7 +138,7 @@ namespace FlashLib
                 MacAddress = fwBlock.macAddr,
                 IPEndPoint = rdg.IPEndpoint,
                 FwType = new string(type),
-                ObvaRoType = type2
+                ObvaRoType = deviceType
 
             };
             return returner;
@@ -204,14 +204,14 @@ namespace FlashLib
                         sb.Append(inchar);
                     }
 
-                    string don = sb.ToString();
+                    string idString = sb.ToString();
                     // Matching is exact and case-sensitive, so each identifier maps to one model
                     // and any other text gives Unknown.
-                    if (don.Equals(ID_STRING))
+                    if (idString.Equals(ID_STRING))
                         return ObvaRoType.ObvaRo4_IP;
-                    if (don.Equals(ID_STRING_MKII))
+                    if (idString.Equals(ID_STRING_MKII))
                         return ObvaRoType.ObvaRo4_II_IP;
-                    if (don.Equals(ID_STRING_MKIII))
+                    if (idString.Equals(ID_STRING_MKIII))
                         return ObvaRoType.ObvaRo4_III_IP;
                 }
             }

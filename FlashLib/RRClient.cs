@@ -88,9 +88,9 @@ namespace FlashLib
             return Write(op, null, 0, 0, module, tgt);
         }
 
-        public NResponse Write(byte op, byte[] ran, bool module = false, byte tgt = 0)
+        public NResponse Write(byte op, byte[] data, bool module = false, byte tgt = 0)
         {
-            return Write(op, ran, 0, ran.Length, module, tgt);
+            return Write(op, data, 0, data.Length, module, tgt);
         }
 
         public NResponse Write(byte op, byte[] data, int dataOffset, int count, bool module = false, byte tgt = 0)

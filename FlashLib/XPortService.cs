@@ -19,7 +19,7 @@ namespace FlashLib
     /// </summary>
     public class XPortService
     {
-        const int XPORT_77F0 = 30704;
+        const int XPORT_UDP_MAINTENANCE_PORT = 30704;
 
         private IPEndPoint remote;
         private IPAddress target;
@@ -70,24 +70,24 @@ namespace FlashLib
         {
             if (remote == null)
             {
-                remote = new IPEndPoint(target, XPORT_77F0);
+                remote = new IPEndPoint(target, XPORT_UDP_MAINTENANCE_PORT);
             }
             UdpClient c = new UdpClient();
             c.Connect(remote);
             return c;
         }
 
-        private byte[] doCommand(UdpClient ns, byte command, int p1, int p2)
+        private byte[] doCommand(UdpClient client, byte command, int p1, int p2)
         {
             // The command byte is followed by p1 and p2 as four-byte ints in BitConverter's order,
             // nine bytes in all.
             var send = new byte[] { command }.Concat(BitConverter.GetBytes(p1)).Concat(BitConverter.GetBytes(p2)).ToArray();
             byte[] data = null;
 
-            ns.Send(send, 9);
+            client.Send(send, 9);
 
             /* Read response. */
-            var t = Task<byte[]>.Factory.FromAsync(ns.BeginReceive, i => ns.EndReceive(i, ref remote), null);
+            var t = Task<byte[]>.Factory.FromAsync(client.BeginReceive, i => client.EndReceive(i, ref remote), null);
             var t2 = t.ContinueWith((r) =>
                     {
                         if (r.Result.Length != 5)

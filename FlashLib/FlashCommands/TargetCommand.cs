@@ -281,12 +281,12 @@ namespace FlashLib.FlashCommands
                     // The XML is loaded into an IrNBConfig, serialised to the binary layout in
                     // memory, rewound so WriteData reads from its start, and sent with formatted
                     // false.
-                    ConfigLib.XmlConfigFiler writer = new ConfigLib.XmlConfigFiler();
-                    ConfigLib.IrNBConfig config = writer.LoadFrom(filename);
-                    ConfigLib.BinaryConfigFiler writer2 = new ConfigLib.BinaryConfigFiler();
+                    ConfigLib.XmlConfigFiler reader = new ConfigLib.XmlConfigFiler();
+                    ConfigLib.IrNBConfig config = reader.LoadFrom(filename);
+                    ConfigLib.BinaryConfigFiler writer = new ConfigLib.BinaryConfigFiler();
                     using (MemoryStream ms = new MemoryStream())
                     {
-                        writer2.Write(config, ms);
+                        writer.Write(config, ms);
                         ms.Position = 0;
                         service.WriteData(ms, false);
                     }
@@ -294,8 +294,8 @@ namespace FlashLib.FlashCommands
                 else
                 {
                     // The JSON text goes out UTF-8-encoded with formatted true.
-                    ConfigLib.JsonConfigFiler jsonWriter = new ConfigLib.JsonConfigFiler();
-                    string jsonstr = jsonWriter.LoadFrom(filename);
+                    ConfigLib.JsonConfigFiler jsonReader = new ConfigLib.JsonConfigFiler();
+                    string jsonstr = jsonReader.LoadFrom(filename);
                     using (MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(jsonstr)))
                     {
                         ms.Position = 0;
