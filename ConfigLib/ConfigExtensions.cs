@@ -15,7 +15,7 @@ namespace ConfigLib
         /// Written as the map signature; it must equal ConfigMap._signature, which
         /// BinaryConfigFiler checks on load.
         /// </summary>
-        public static readonly uint _signature = 2779054337u;
+        public static readonly uint _signature = ConfigMap._signature;
 
         public static void Write(this ConfigMap map, Stream stream)
         {

@@ -8,6 +8,7 @@
 using System;
 using System.IO;
 using System.Text;
+using FlashLib.FlashCommands;
 
 namespace FlashLib
 {
@@ -34,9 +35,9 @@ namespace FlashLib
             // A module value of 255 selects the plain frame; any other value becomes the target
             // byte of a module-addressed frame.
             if (module == 255)
-                result = client.Write(2, index, false);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.READ, index, false);
             else
-                result = client.Write(2, index, true, module);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.READ, index, true, module);
             if (result.Status != 1)
             {
                 Console.WriteLine("Can't read firmware {0}, ({1}).", imageNumber, result.Status);
@@ -46,9 +47,9 @@ namespace FlashLib
             while (true)
             {
                 if (module == 255)
-                    result = client.Write(2, false);
+                    result = client.Write((byte)TargetCommand.TargetCommandEnum.READ, false);
                 else
-                    result = client.Write(2, true, module);
+                    result = client.Write((byte)TargetCommand.TargetCommandEnum.READ, true, module);
                 byte[] data = result.Data;
                 if (result.Status != 1)
                 {
@@ -74,7 +75,7 @@ namespace FlashLib
         {
             // The opening request here uses the same payload-free opcode as the loop, and only its
             // status is checked.
-            NResponse result = client.Write(5, false);
+            NResponse result = client.Write((byte)TargetCommand.TargetCommandEnum.READ_DATA, false);
 
             int totalBytesRead = 0;
 
@@ -86,7 +87,7 @@ namespace FlashLib
 
             while (true)
             {
-                result = client.Write(5, false);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.READ_DATA, false);
                 byte[] data = result.Data;
                 if (result.Status != 1)
                 {
@@ -111,7 +112,7 @@ namespace FlashLib
             NResponse result;
             while (true)
             {
-                result = client.Write(8, false);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.READ_DATA_FORMATTED, false);
                 byte[] data = result.Data;
                 if (result.Status != 1)
                 {

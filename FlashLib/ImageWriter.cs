@@ -8,6 +8,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using FlashLib.FlashCommands;
 
 namespace FlashLib
 {
@@ -31,9 +32,9 @@ namespace FlashLib
 
             NResponse result;
             if (module==255)
-                result = client.Write(3, index, false);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE, index, false);
             else
-                result = client.Write(3, index, true,module);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE, index, true,module);
 
             if (result.Status != 1)
             {
@@ -53,9 +54,9 @@ namespace FlashLib
 
                 Console.Write(".");
                 if (module==255)
-                    result = client.Write(3, toSend, 0, toSend.Length, false);
+                    result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE, toSend, 0, toSend.Length, false);
                 else
-                    result = client.Write(3, toSend, 0, toSend.Length, true,module);
+                    result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE, toSend, 0, toSend.Length, true,module);
 
                 if (result.Status != 1)
                 {
@@ -103,7 +104,7 @@ namespace FlashLib
 
             byte[] index = BitConverter.GetBytes(data.Length);
 
-            NResponse result = client.Write(6,index,false);
+            NResponse result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE_DATA,index,false);
 
             if (result.Status != 1)
             {
@@ -120,7 +121,7 @@ namespace FlashLib
                 Console.Write(".");
                 // Every chunk request declares 1024 bytes and left falls by 1024 each pass, so an
                 // 8192-byte source goes out as eight full chunks.
-                result = client.Write(6, toSend, 0, 1024,false);
+                result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE_DATA, toSend, 0, 1024,false);
 
                 if (result.Status != 1)
                 {
@@ -152,7 +153,7 @@ namespace FlashLib
 
             int range = Math.Min(data.Length, 1384);
 
-            NResponse result = client.Write(10, data, 0, range, false);
+            NResponse result = client.Write((byte)TargetCommand.TargetCommandEnum.WRITE_DATA_FORMATTED, data, 0, range, false);
 
             // This call counts status 0 as success, whereas the image and raw paths require 1.
             if (result.Status == 0)

@@ -8,6 +8,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using FlashLib.FlashCommands;
 using Newtonsoft.Json;
 
 namespace FlashLib
@@ -21,9 +22,9 @@ namespace FlashLib
         /// <param name="client"></param>
         public static FlashInfo GetInfo(RRClient client, byte module)
         {
-            // Starts at opcode 7 and changes to 1 at most once, since the fallback test fires only
-            // while the value is still 7.
-            byte op_get_flash_info = 7;
+            // Starts at INFO (7) and changes to INFO_OLD (1) at most once, since the fallback test
+            // fires only while the value is still INFO.
+            byte op_get_flash_info = (byte)TargetCommand.TargetCommandEnum.INFO;
 
             StringBuilder sb = new StringBuilder();
             NResponse result;
@@ -34,11 +35,11 @@ namespace FlashLib
                 else
                     result = client.Write(op_get_flash_info, true,module);
 
-                if (op_get_flash_info == 7 && result.Status == 0x63) // Command not recognised in IAP world.
+                if (op_get_flash_info == (byte)TargetCommand.TargetCommandEnum.INFO && result.Status == 0x63) // Command not recognised in IAP world.
                 {
                     // Fall-back on the old op_read_flashinfo call if the IAP world does not
                     // recognise op_get_flash_info.
-                    op_get_flash_info = 1;
+                    op_get_flash_info = (byte)TargetCommand.TargetCommandEnum.INFO_OLD;
 
                     continue; // Resend command to invoke fall-back.
                 }
