@@ -29,12 +29,11 @@ namespace ConfigLib
                 // rewrites EntryNumber in configMap's entries, so the map stored below is already
                 // renumbered.
                 List<IrConfig> configs = readConfigs(reader, configMap).ToList();
-                var retval = new IrNBConfig
+                return new IrNBConfig
                 {
                     ConfigMap = configMap,
                     Entries = configs
                 };
-                return retval;
             }
         }
 
@@ -87,13 +86,11 @@ namespace ConfigLib
         /// </summary>
         private LedMode getLedMode(uint mode)
         {
-            var ledMode = new LedMode
+            return new LedMode
             {
                 Disabled = (mode & (1u << 31)) != 0,
                 IdleMode = (LedIdleMode)(mode & 0xff)
             };
-
-            return ledMode;
         }
 
         /// <summary>

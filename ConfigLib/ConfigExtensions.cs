@@ -33,25 +33,23 @@ namespace ConfigLib
         {
             // The order must match BinaryConfigFiler.ReadConfig, and padding to 512 makes each
             // entry fill exactly one slot.
-            var temp = BitConverter.GetBytes(eiger.ModFrequencyOffset)
+            return BitConverter.GetBytes(eiger.ModFrequencyOffset)
                 .Concat(eiger.DacMapping.ToBytes())
                 .Concat(eiger.LedMode.ToBytes())
                 .Concat(BitConverter.GetBytes(eiger.Version))
                 .Pad<byte>(512)
                 .ToArray();
-            return temp;
         }
 
         private static byte[] toArray(ConfigMap map)
         {
             // The signature and the entry count come first as 4-byte values, then the entry pairs;
             // the loader rejects more than 31 entries, the most that fit in 256 bytes.
-            var temp = BitConverter.GetBytes(_signature)
+            return BitConverter.GetBytes(_signature)
                 .Concat(BitConverter.GetBytes(map.Entries.Length))
                 .Concat(map.Entries.SelectMany(o => o.ToBytes()))
                 .Pad<byte>(256) // fill with padding to 256 bytes
                 .ToArray();
-            return temp;
         }
     }
 }

@@ -75,8 +75,7 @@ namespace ConfigLib
                 {
                     case "eiger":
                         {
-                            EigerConfig cfg = ParseEigerEntry(entry);
-                            cfgs.Add(cfg);
+                            cfgs.Add(ParseEigerEntry(entry));
                         }
                         break;
                     default:
@@ -91,14 +90,13 @@ namespace ConfigLib
             var version = entry.AttributeValue<int>("version");
             DacMapping dacMap = GetDacMapping(entry.Element(ns + "dacMapping"));
             LedMode ledMode = GetLedMode(entry.Element(ns + "ledMode"));
-            var cfg = new EigerConfig
+            return new EigerConfig
             {
                 Version = version,
                 ModFrequencyOffset = entry.Element(ns + "modFrequencyOffset").ValueOrDefault(0),
                 DacMapping = dacMap,
                 LedMode = ledMode
             };
-            return cfg;
         }
 
         private LedMode GetLedMode(XElement mode)

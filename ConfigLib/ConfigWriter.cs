@@ -24,14 +24,11 @@ namespace ConfigLib
         internal void Write(IrNBConfig config, Stream stream, bool closeOutput)
         {
             // The map is written before the entries; the reader resolves names whatever the order.
-            var configElement = new XElement[]
-                                    {
-                                        new XElement(ns + "config",
-                                            getMap(config.ConfigMap),
-                                            GetEntries(config.Entries)
-                                        )
-                                    };
-            var doc = new XDocument(configElement);
+            var doc = new XDocument(
+                new XElement(ns + "config",
+                    getMap(config.ConfigMap),
+                    GetEntries(config.Entries)
+                ));
             // CloseOutput decides whether disposing the writer also closes the caller's stream.
             var settings = new XmlWriterSettings
                                {

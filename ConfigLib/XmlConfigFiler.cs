@@ -38,17 +38,13 @@ namespace ConfigLib
                 // line numbers.
                 XDocument doc = XDocument.Load(reader, LoadOptions.SetLineInfo);
                 ValidateDocument(doc);
-                XElement root = doc.Root;
-                var parser = new ConfigReader(ns);
-                IrNBConfig irb = parser.ReadFrom(root);
-                return irb;
+                return new ConfigReader(ns).ReadFrom(doc.Root);
             }
         }
 
         public void Write(IrNBConfig config, Stream stream, bool closeOutput = false)
         {
-            var cfgwriter = new ConfigWriter(ns);
-            cfgwriter.Write(config, stream, closeOutput);
+            new ConfigWriter(ns).Write(config, stream, closeOutput);
         }
 
         private void ValidateDocument(XDocument doc)

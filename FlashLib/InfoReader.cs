@@ -68,8 +68,7 @@ namespace FlashLib
 
             // JSON that arrives across several replies is joined as text before parsing, so an
             // object split between chunks still deserializes.
-            FlashInfo info = JsonConvert.DeserializeObject<FlashInfo>(sb.ToString());
-            return info;
+            return JsonConvert.DeserializeObject<FlashInfo>(sb.ToString());
         }
 
 

@@ -133,15 +133,13 @@ namespace FlashLib
             if (deviceType == ObvaRoType.Unknown)
                 return null;
 
-            var returner = new LocationInfo()
+            return new LocationInfo()
             {
                 MacAddress = fwBlock.macAddr,
                 IPEndPoint = rdg.IPEndpoint,
                 FwType = new string(type),
                 ObvaRoType = deviceType
-
             };
-            return returner;
         }
 
         private static ObvaRoType checkSetupRecord4(IPEndPoint iPEndpoint)
@@ -152,7 +150,7 @@ namespace FlashLib
             // this responder.
             uc.Connect(iPEndpoint);
 
-            int result = uc.Send(SETUP4_CMD_BLOCK, SETUP4_CMD_BLOCK.Length);
+            uc.Send(SETUP4_CMD_BLOCK, SETUP4_CMD_BLOCK.Length);
 
             IPEndPoint endpoint = null;
             IAsyncResult ar = uc.BeginReceive(null, null);
@@ -200,8 +198,7 @@ namespace FlashLib
                     int pos = 0;
                     while (rec.miscFields[pos] != 0)
                     {
-                        char inchar = (char)rec.miscFields[pos++];
-                        sb.Append(inchar);
+                        sb.Append((char)rec.miscFields[pos++]);
                     }
 
                     string idString = sb.ToString();

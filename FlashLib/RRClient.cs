@@ -196,19 +196,17 @@ namespace FlashLib
                 // seventh; in plain replies they are the fourth and fifth bytes. A reply that
                 // holds only the status gives an empty Data array, which the readers treat as the
                 // end of a transfer.
-                var stat = res.Skip(5).First();
                 return new NResponse()
                 {
-                    Status = stat,
+                    Status = res[5],
                     Data = res.Skip(6).Take(dataRead - 6).ToArray()
                 };
             }
             else
             {
-                var stat = res.Skip(3).First();
                 return new NResponse()
                 {
-                    Status = stat,
+                    Status = res[3],
                     Data = res.Skip(4).Take(dataRead - 4).ToArray()
                 };
             }

@@ -62,8 +62,8 @@ namespace FlashLib
         private void toggleCP1(UdpClient client)
         {
             // Sets p1 = 1 to 1 and then back to 0, waiting for a reply after each step.
-            var result = doCommand(client, 27, 1, 1);
-            result = doCommand(client, 27, 1, 0);
+            doCommand(client, 27, 1, 1);
+            doCommand(client, 27, 1, 0);
         }
 
         private UdpClient connect()

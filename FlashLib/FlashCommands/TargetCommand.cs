@@ -197,7 +197,7 @@ namespace FlashLib.FlashCommands
             // With no room at the end, gaps are measured between neighbouring entries in array
             // order, each from the previous image's rounded end to the next image's start.
             FlashDetail prev = info.Details[0];
-            int bestHole = 0, bestfit = 0;
+            int bestfit = 0;
             // Find a space after a flashsector boundary
             // *Technically, this isn't needed. A bootloader can boot any arbitrary address, but
             // we do require some discipline on the bounds of flash image partitions.
@@ -212,7 +212,6 @@ namespace FlashLib.FlashCommands
                 // requiredSpace also passes this test, and the first such gap returns true.
                 if (hole > bestfit)
                 {
-                    bestHole = i - 1;
                     bestfit = hole;
                     if (hole > requiredSpace)
                     {
@@ -497,12 +496,6 @@ namespace FlashLib.FlashCommands
                 Console.WriteLine("Flash info not available.");
                 return;
             }
-            var jsonSettings = new Newtonsoft.Json.JsonSerializerSettings
-            {
-                ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
-            };
-            string json = Newtonsoft.Json.JsonConvert.SerializeObject(flashInfo, Newtonsoft.Json.Formatting.None, jsonSettings);
-
             if (!String.IsNullOrEmpty(flashInfo.FirmwareVersion))
                 Console.WriteLine("Firmware Version: {0}.", flashInfo.FirmwareVersion);
             else
