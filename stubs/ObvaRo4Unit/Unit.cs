@@ -252,7 +252,7 @@ namespace ObvaRo4Unit
                 case WRITE_DATA:
                     if (transfer == null)
                     {
-                        int number = op == WRITE ? BitConverter.ToInt32(payload, 0) : 0;
+                        int number = op == WRITE ? BitConverter.ToInt32(payload, 0) : -1;
                         if (payload.Length != (op == WRITE ? 8 : 4) || number < -1 || number >= images.Count)
                         {
                             status = 2;
